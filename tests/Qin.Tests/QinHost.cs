@@ -61,7 +61,7 @@ sealed class QinHost : IDisposable
         if (!Proc.WaitForExit(10000)) Proc.Kill();
     }
 
-    public (int Code, Dictionary<string, object> Body) Call(string path, object post = null, params string[] headers)
+    public (int Code, Dictionary<string, object> Body, string Raw) Call(string path, object post = null, params string[] headers)
     {
         var r = (HttpWebRequest)WebRequest.Create("http://localhost:4760" + path);
         r.Proxy = null; r.Timeout = 60000; r.Headers["X-Qin-Token"] = Token;
@@ -74,8 +74,9 @@ sealed class QinHost : IDisposable
         }
         HttpWebResponse resp;
         try { resp = (HttpWebResponse)r.GetResponse(); } catch (WebException ex) when (ex.Response != null) { resp = (HttpWebResponse)ex.Response; }
-        using (resp) using (var sr = new StreamReader(resp.GetResponseStream()))
-            return ((int)resp.StatusCode, J.DeserializeObject(sr.ReadToEnd()) as Dictionary<string, object>);
+        string raw; using (resp) using (var sr = new StreamReader(resp.GetResponseStream())) raw = sr.ReadToEnd();
+        Dictionary<string, object> body = null; try { body = J.DeserializeObject(raw) as Dictionary<string, object>; } catch { }
+        return ((int)resp.StatusCode, body, raw);
     }
     public Dictionary<string, object> State() => Call("/api/state").Body;
     public static string Text(object events) => string.Join("\n", ((object[])events).Cast<Dictionary<string, object>>().Select(e => e["k"] + ": " + e["x"]));
@@ -105,4 +106,46 @@ sealed class QinHost : IDisposable
         foreach (int p in Processes()) try { Process.GetProcessById(p).Kill(); } catch { }
         try { Directory.Delete(Home, true); } catch { }
     }
+}
+
+// A model server the test scripts: it keeps each chat-completions request, and Answer gives the reply
+// (a message, or a Tuple of HTTP code and body for an error).
+sealed class FakeModel : IDisposable
+{
+    public readonly string Url = "http://127.0.0.1:" + QinHost.FreePort();
+    public readonly List<Dictionary<string, object>> Requests = new List<Dictionary<string, object>>();
+    public readonly ManualResetEvent Release = new ManualResetEvent(false);
+    public Func<Dictionary<string, object>, object> Answer = r => Text("You said: " + Last(r)["content"]);
+    readonly HttpListener l = new HttpListener();
+    public FakeModel()
+    {
+        l.Prefixes.Add(Url + "/"); l.Start();
+        new Thread(() => { while (true) { var c = l.GetContext(); ThreadPool.QueueUserWorkItem(_ => Serve(c)); } }) { IsBackground = true }.Start();
+    }
+    void Serve(HttpListenerContext c)
+    {
+        int code = 200; string text = "{\"data\":[{\"id\":\"fake\"}]}";
+        if (c.Request.HttpMethod == "POST")
+        {
+            var req = (Dictionary<string, object>)QinHost.J.DeserializeObject(new StreamReader(c.Request.InputStream).ReadToEnd());
+            lock (Requests) Requests.Add(req);
+            var a = Answer(req);
+            if (a is Tuple<int, string> e) { code = e.Item1; text = e.Item2; }
+            else text = QinHost.J.Serialize(new { choices = new[] { new { message = a } } });
+        }
+        var b = Encoding.UTF8.GetBytes(text);
+        try { c.Response.StatusCode = code; c.Response.OutputStream.Write(b, 0, b.Length); c.Response.Close(); } catch { }
+    }
+    public static Dictionary<string, object> Last(Dictionary<string, object> req) { var m = (object[])req["messages"]; return (Dictionary<string, object>)m[m.Length - 1]; }
+    public static object[] Messages(Dictionary<string, object> req, string role) => ((object[])req["messages"]).Cast<Dictionary<string, object>>().Where(m => (string)m["role"] == role).ToArray();
+    public static Dictionary<string, object> Text(string s) => new Dictionary<string, object> { { "role", "assistant" }, { "content", s } };
+    // An assistant message with tool calls c1, c2, ...: name, arguments object, name, arguments object, ...
+    public static Dictionary<string, object> Calls(params object[] nameArgs)
+    {
+        var calls = new List<object>();
+        for (int i = 0; i < nameArgs.Length; i += 2)
+            calls.Add(new { id = "c" + (i / 2 + 1), type = "function", function = new { name = nameArgs[i], arguments = QinHost.J.Serialize(nameArgs[i + 1]) } });
+        return new Dictionary<string, object> { { "role", "assistant" }, { "content", "" }, { "tool_calls", calls } };
+    }
+    public void Dispose() { Release.Set(); l.Close(); }
 }
