@@ -1587,7 +1587,7 @@ static class Quinn
     }
 
     static bool ServerUp(){
-        try{ var r=(HttpWebRequest)WebRequest.Create(Url+"api/state"); r.Timeout=1500; r.Proxy=null;
+        try{ var r=(HttpWebRequest)WebRequest.Create(Url+"api/state"); r.Timeout=1500; r.Proxy=null; r.Headers["X-Qin-Token"]=Token;
              using((HttpWebResponse)r.GetResponse())return true; }catch{ return false; }
     }
 
