@@ -1,13 +1,10 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
 
 public class ChatTests
 {
-    static Dictionary<string, object> Msg(object m) => (Dictionary<string, object>)m;
-
     [Fact]
     public void ChatRunAnswersToolCallsAndKeepsTheConversationAcrossARestart()
     {
@@ -18,12 +15,12 @@ public class ChatTests
             string ev = q.RunToEnd("what is in my home?");
             Assert.Contains("tool: list_dir:  " + q.Home, ev);
             Assert.Contains("say: Found: .quinn\\", ev);
-            var tool = Msg(FakeModel.Messages(m.Requests[1], "tool").Single());
+            var tool = FakeModel.Messages(m.Requests[1], "tool").Single();
             Assert.Equal("c1", tool["tool_call_id"]);
             q.Quit(); q.Start();
             Assert.Equal(ev, QinHost.Text(q.State()["events"]));
             q.RunToEnd("again");
-            Assert.Equal("what is in my home?", Msg(FakeModel.Messages(m.Requests[2], "user")[0])["content"]);
+            Assert.Equal("what is in my home?", FakeModel.Messages(m.Requests[2], "user")[0]["content"]);
         }
     }
 
@@ -85,8 +82,8 @@ public class ChatTests
             q.Start();
             m.Answer = r => m.Requests.Count == 1 ? FakeModel.Calls(Enumerable.Repeat(new object[] { "read_file", new { path = big } }, 6).SelectMany(x => x).ToArray()) : FakeModel.Text("ok");
             q.RunToEnd("read it six times");
-            Assert.Equal("read it six times", Msg(((object[])m.Requests[0]["messages"])[1])["content"]);
-            var tools = FakeModel.Messages(m.Requests[1], "tool").Select(t => ((string)Msg(t)["content"]).Length > 1000 ? "full" : (string)Msg(t)["content"]);
+            Assert.Equal("read it six times", FakeModel.Messages(m.Requests[0], "user")[0]["content"]);
+            var tools = FakeModel.Messages(m.Requests[1], "tool").Select(t => ((string)t["content"]).Length > 1000 ? "full" : (string)t["content"]);
             Assert.Equal(new[] { "[older output trimmed]", "[older output trimmed]", "full", "full", "full", "full" }, tools);
         }
     }

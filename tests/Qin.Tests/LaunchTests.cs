@@ -43,7 +43,7 @@ public class LaunchTests
 
             m.Answer = r => m.Requests.Count > 1 ? FakeModel.Text("ok") : FakeModel.Calls("open_program", new { name = "?" }, "open_program", new { name = "MARKER" }, "open_program", new { name = "two" }, "open_program", new { name = "zz" });
             q.RunToEnd("open them");
-            var outs = FakeModel.Messages(m.Requests[1], "tool").Select(t => (string)((Dictionary<string, object>)t)["content"]).ToArray();
+            var outs = FakeModel.Messages(m.Requests[1], "tool").Select(t => (string)t["content"]).ToArray();
             Assert.StartsWith("Buttons on the Launch board: Marker two, Marker, n0,", outs[0]);
             Assert.Equal(new[] { "Opened Marker.", "Opened Marker two." }, outs.Skip(1).Take(2));
             Assert.StartsWith("No button named 'zz'", outs[3]);

@@ -137,7 +137,7 @@ sealed class FakeModel : IDisposable
         try { c.Response.StatusCode = code; c.Response.OutputStream.Write(b, 0, b.Length); c.Response.Close(); } catch { }
     }
     public static Dictionary<string, object> Last(Dictionary<string, object> req) { var m = (object[])req["messages"]; return (Dictionary<string, object>)m[m.Length - 1]; }
-    public static object[] Messages(Dictionary<string, object> req, string role) => ((object[])req["messages"]).Cast<Dictionary<string, object>>().Where(m => (string)m["role"] == role).ToArray();
+    public static Dictionary<string, object>[] Messages(Dictionary<string, object> req, string role) => ((object[])req["messages"]).Cast<Dictionary<string, object>>().Where(m => (string)m["role"] == role).ToArray();
     public static Dictionary<string, object> Text(string s) => new Dictionary<string, object> { { "role", "assistant" }, { "content", s } };
     // An assistant message with tool calls c1, c2, ...: name, arguments object, name, arguments object, ...
     public static Dictionary<string, object> Calls(params object[] nameArgs)

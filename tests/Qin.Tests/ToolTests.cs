@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -18,7 +17,7 @@ public class ToolTests
                 "run_powershell", new { command = "Write-Output \"in $((Get-Location).Path)\"; exit 3" },
                 "run_powershell", new { command = "Start-Sleep 30", timeout_sec = 1 });
             q.RunToEnd("use the tools");
-            var outs = FakeModel.Messages(m.Requests[1], "tool").Select(t => (string)((Dictionary<string, object>)t)["content"]).ToArray();
+            var outs = FakeModel.Messages(m.Requests[1], "tool").Select(t => (string)t["content"]).ToArray();
             Assert.Equal("Wrote 5 characters to " + file, outs[0]);
             Assert.Equal("hello", outs[1]);
             Assert.Equal("a.txt  5", outs[2].Trim());
