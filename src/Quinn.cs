@@ -966,6 +966,7 @@ static class Quinn
         // one-second waits, then runs the installer and starts Qin again from AppDir.
         File.WriteAllText(cmd,
             "@echo off\r\n"+
+            "chcp 65001 >nul\r\n"+   // the lines below are UTF-8, so non-ASCII paths stay whole
             "set N=0\r\n"+
             ":wait\r\n"+
             "tasklist /FI \"PID eq "+pid+"\" /NH | find /I \""+exe+"\" >nul || goto go\r\n"+
@@ -977,7 +978,7 @@ static class Quinn
             ":go\r\n"+
             "\""+setup+"\" "+silent+"\r\n"+
             "start \"\" \""+target+"\"\r\n",
-            Encoding.ASCII);
+            new UTF8Encoding(false));
         // Started detached and hidden. The script has to outlive this process, because the
         // installer may only run once Qin has exited.
         Process.Start(new ProcessStartInfo("cmd.exe","/c \""+cmd+"\"") { UseShellExecute=true, WindowStyle=ProcessWindowStyle.Hidden });
@@ -1108,7 +1109,7 @@ static class Quinn
         }
         catch (WebException wex)
         {
-            if (wex.Response != null) code = (int)((HttpWebResponse)wex.Response).StatusCode;
+            if (wex.Response != null) using (wex.Response) code = (int)((HttpWebResponse)wex.Response).StatusCode;
             return null;
         }
         catch { return null; }
