@@ -27,6 +27,7 @@ public class UpdateTests : IDisposable
     {
         var q = new QinHost(config, start: false);
         q.Env["NORLAFEN_UPDATE_FEED"] = url + "latest.json";
+        q.Env["TMPDIR"] = Directory.CreateDirectory(Path.Combine(q.Home, "Zoë Ångström")).FullName;   // a user name with non-ASCII letters
         q.Start();
         return q;
     }
@@ -73,7 +74,7 @@ public class UpdateTests : IDisposable
     {
         using (var q = Qin(new { autoUpdate = false }))
         {
-            string file = Path.Combine(q.Home, "NorlaFenUpdates", "qin", "Qin-Setup-0.1.22.exe");
+            string file = Path.Combine(q.Env["TMPDIR"], "NorlaFenUpdates", "qin", "Qin-Setup-0.1.22.exe");
             Offer("0.1.22", size: 99999); Check(q);
             var r = q.Call("/api/update", new { what = "install" });
             Assert.Equal(409, r.Code); Assert.StartsWith("The download was the wrong size", (string)r.Body["message"]);
@@ -84,7 +85,7 @@ public class UpdateTests : IDisposable
             Offer("0.1.22"); Check(q);
             Assert.StartsWith("Updating to 0.1.22.", (string)q.Call("/api/update", new { what = "install" }).Body["message"]);
             Assert.Equal(setup, File.ReadAllBytes(file));
-            Assert.Contains(file, File.ReadAllText(Path.Combine(q.Home, "NorlaFenUpdates", "qin", "update-and-reopen.cmd")));
+            Assert.Contains(file, File.ReadAllText(Path.Combine(Path.GetDirectoryName(file), "update-and-reopen.cmd")));
             Assert.True(q.Proc.WaitForExit(10000));
         }
     }
