@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections;
 using System.Windows.Forms;
 using System.IO;
-using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Diagnostics;
@@ -18,7 +17,6 @@ using System.Web.Script.Serialization;
 using System.Security.Cryptography;
 using System.ComponentModel;
 using System.Management;
-using System.Security.Principal;
 
 static class Quinn
 {
