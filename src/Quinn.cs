@@ -806,7 +806,7 @@ static class Quinn
     static HttpWebRequest UpdReq(string url,int ms){
         try{ServicePointManager.SecurityProtocol|=SecurityProtocolType.Tls12;}catch{}
         var r=(HttpWebRequest)WebRequest.Create(url);
-        r.Method="GET"; r.UserAgent="Qin/0.1.21 (Windows)"; r.Timeout=ms; r.ReadWriteTimeout=ms;
+        r.Method="GET"; r.UserAgent="Qin/"+Version+" (Windows)"; r.Timeout=ms; r.ReadWriteTimeout=ms;
         // A redirect is not followed, so only the URL that passed UrlAllowed is fetched. Any
         // answer other than 200 counts as a failed check or download.
         r.AllowAutoRedirect=false; r.KeepAlive=false; r.CookieContainer=null;
