@@ -308,7 +308,7 @@ static class Quinn
         try{
             // If timeout_sec is missing or not a number, TryParse sets t to 0, and RunPs turns 0
             // into its 120-second default.
-            if(name=="run_powershell"){ int t=120; int.TryParse(Arg(a,"timeout_sec"),out t); return RunPs(Arg(a,"command"),t); }
+            if(name=="run_powershell"){ int t; int.TryParse(Arg(a,"timeout_sec"),out t); return RunPs(Arg(a,"command"),t); }
             if(name=="open_program")return LaunchByName(Arg(a,"name"));
             if(name=="list_logins")return LoginsForAi(Arg(a,"filter"));
             string path=Environment.ExpandEnvironmentVariables(Arg(a,"path"));
@@ -955,8 +955,7 @@ static class Quinn
         if(silent==""||!Regex.IsMatch(silent,@"^[A-Za-z0-9 /=_\-.]+$"))silent=DefaultSilent;
         string exe=Path.GetFileName(Assembly.GetExecutingAssembly().Location);
         string target=Path.Combine(AppDir,exe);
-        int myPid=Process.GetCurrentProcess().Id;
-        string pid=myPid.ToString();
+        string pid=Process.GetCurrentProcess().Id.ToString();
         string cmd=Path.Combine(Path.GetTempPath(),"NorlaFenUpdates",UpdSlug,"update-and-reopen.cmd");
         Directory.CreateDirectory(Path.GetDirectoryName(cmd));
         // The batch file waits until this PID no longer shows this exe name in tasklist. Filtering
@@ -1052,7 +1051,7 @@ static class Quinn
                 if (responds)
                 {
                     int stuck = 0;
-                    var sm = System.Text.RegularExpressions.Regex.Match(body ?? "", "\"stuck_s\":\\s*(\\d+)");
+                    var sm = Regex.Match(body ?? "", "\"stuck_s\":\\s*(\\d+)");
                     if (sm.Success) int.TryParse(sm.Groups[1].Value, out stuck);
                     // A vault that answers but reports more than 300 s stuck is treated like one
                     // that does not answer.
@@ -1587,7 +1586,7 @@ static class Quinn
 
     static bool ServerUp(){
         try{ var r=(HttpWebRequest)WebRequest.Create(Url+"api/state"); r.Timeout=1500; r.Proxy=null; r.Headers["X-Qin-Token"]=Token;
-             using((HttpWebResponse)r.GetResponse())return true; }catch{ return false; }
+             using(r.GetResponse())return true; }catch{ return false; }
     }
 
     // "Qin.exe --ask ""text"" [--out file]": ask Qin one question from a shell/PowerShell.
@@ -1672,10 +1671,7 @@ static class Quinn
             // within 5 s.
             EnsureUnlock();
         }
-        {
-            var vw=new Thread(VaultWatchdog){IsBackground=true,Name="vault-watchdog"};
-            vw.Start();
-        }
+        new Thread(VaultWatchdog){IsBackground=true,Name="vault-watchdog"}.Start();
 
         var tray=new NotifyIcon();
         try{ tray.Icon=Icon.ExtractAssociatedIcon(Assembly.GetExecutingAssembly().Location); }catch{ tray.Icon=SystemIcons.Application; }
