@@ -938,11 +938,11 @@ static class Quinn
             // Integrity only: a .sha256.txt next to the installer, if there is one, must match it.
             // No publisher-signature check.
             try{
-                string statp=setup+".sha256.txt";
-                if(File.Exists(statp)){
+                string shaFile=setup+".sha256.txt";
+                if(File.Exists(shaFile)){
                     // The first 64-hex-digit run in the file is taken as the hash. A file without
                     // one is ignored.
-                    Match ms=Regex.Match(File.ReadAllText(statp),@"[0-9A-Fa-f]{64}");
+                    Match ms=Regex.Match(File.ReadAllText(shaFile),@"[0-9A-Fa-f]{64}");
                     if(ms.Success && ms.Value.ToLowerInvariant()!=Sha256File(setup))
                         return "The installer in the update folder does not match its .sha256.txt, so it was not installed.";
                 }
@@ -1286,17 +1286,17 @@ static class Quinn
                 // Only the window this Quinn opened counts, and only when it is in front:
                 // the token lives in the PAGE, never in localStorage (a browser extension
                 // can read storage but not a page's JS variables).
-                bool fresh=false;
+                bool typedInWindow=false;
                 try{
                     // A run counts as typed in the window only with the window token, a
                     // same-origin request, the exact localhost origin, and the Qin window in
                     // front. Otherwise the run still starts, but its reply is not spoken.
-                    fresh=SameSecret(c.Request.Headers["X-Qin-Window"],WindowToken)
+                    typedInWindow=SameSecret(c.Request.Headers["X-Qin-Window"],WindowToken)
                         && c.Request.Headers["Sec-Fetch-Site"]=="same-origin"
                         && c.Request.Headers["Origin"]==("http://localhost:"+Port)
                         && QinWindowInFront();
                 }catch{}
-                if(!StartRun(t,Arg(b,"from"),fresh)){Json(c,409,Ok(false,"busy - still working on the last job"));return;}
+                if(!StartRun(t,Arg(b,"from"),typedInWindow)){Json(c,409,Ok(false,"busy - still working on the last job"));return;}
                 Json(c,200,Ok(true,null));return;
             }
             if(path=="/api/voice"){
@@ -1322,12 +1322,12 @@ static class Quinn
             }
             if(path=="/api/stop"){StopRun();Json(c,200,Ok(true,null));return;}
             if(path=="/api/launch/open"){
-                string lid=Arg(b,"id"), lerr=null;
+                string lid=Arg(b,"id");
                 Dictionary<string,object> it=null;
                 foreach(var x in LaunchLoad()){var mm=(Dictionary<string,object>)x; if(Arg(mm,"id")==lid){it=mm;break;}}
                 if(it==null){Json(c,404,Ok(false,"That button is not on the Launch board any more."));return;}
-                lerr=LaunchOpen(it);
-                Json(c,200,Ok(!lerr.StartsWith("ERROR") && !lerr.StartsWith("Cancelled"),lerr));return;
+                string result=LaunchOpen(it);
+                Json(c,200,Ok(!result.StartsWith("ERROR") && !result.StartsWith("Cancelled"),result));return;
             }
             if(path=="/api/launch/save"){
                 var items=LaunchClean(b.ContainsKey("items")?b["items"]:null);
