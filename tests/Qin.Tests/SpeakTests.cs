@@ -45,7 +45,8 @@ public class SpeakTests
         string data = Path.Combine(Path.GetTempPath(), "qin-speak-" + Guid.NewGuid().ToString("N")), face = Path.Combine(data, "face"), log = Path.Combine(data, "speak.log");
         Directory.CreateDirectory(face);
         File.WriteAllText(Path.Combine(face, "face-gate.json"), "{\"token\":\"key-1\"}");
-        Set("DataDir", data); Set("Cfg", Run("Defaults"));
+        var cfg = (Dictionary<string, object>)Run("Defaults");
+        Set("DataDir", data); Set("Cfg", cfg);
         var l = new TcpListener(IPAddress.Loopback, 12393); l.Start();
         Func<string> Log = () => File.Exists(log) ? File.ReadAllText(log) : "";
         try
@@ -64,7 +65,7 @@ public class SpeakTests
             Run("SpeakAsync", "Second reply");
             for (int i = 0; i < 50 && !Log().Contains("skipped: no face key"); i++) Thread.Sleep(100);
             Assert.Contains("sent 17 chars as quinn", Log()); Assert.Contains("skipped: no face key", Log());
-            ((Dictionary<string, object>)Quinn.GetField("Cfg", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))["speak"] = false;
+            cfg["speak"] = false;
             Run("SpeakAsync", "Third reply");
             Assert.EndsWith("skipped: speaker off in Qin\r\n", Log());
             Thread.Sleep(500);
